@@ -12,7 +12,7 @@ using System.Windows.Forms;
 using DorlaDex.Common.TransferService.Core.Enum;
 using DorlaDex.Common.TransferService.Core.Models;
 using DorlaDex.Common.Utilities;
-using static SerenityVirtualChannel.Plugin.WtsApi32;
+using SerenityVirtualChannel.Plugin.WtsApi32;
 using static DorlaDex.Common.TransferService.BluetoothLE.Utility.Utils;
 using DorlaDex.Loggers.SeriLog;
 using Microsoft.Extensions.DependencyInjection;
@@ -1160,7 +1160,9 @@ namespace SerenityVirtualChannel.Plugin
 
                 // A ContextId of -1 marks an unsolicited push: every incoming packet is forwarded
                 // to the remote side at once, whatever the transport.
-                TransferService.VirtualChannel.Models.Models.CheckPacketsReply message = new TransferService.VirtualChannel.Models.Models.CheckPacketsReply() { ContextId = -1, connected = true, packets = new List<TransferService.VirtualChannel.Models.Models.DevicePacket>() { new TransferService.VirtualChannel.Models.Models.DevicePacket() { deviceAddress = deviceAddress, added = DateTime.UtcNow.Ticks, packet = packet } }, Success = true };
+                TransferService.VirtualChannel.Models.Models.DevicePacket devicePacket = new TransferService.VirtualChannel.Models.Models.DevicePacket() { deviceAddress = deviceAddress, added = DateTime.UtcNow.Ticks, packet = packet };
+                lock (ReceivedPacketsLock) { ReceivedPackets.Add(devicePacket); }
+                TransferService.VirtualChannel.Models.Models.CheckPacketsReply message = new TransferService.VirtualChannel.Models.Models.CheckPacketsReply() { ContextId = -1, connected = true, packets = new List<TransferService.VirtualChannel.Models.Models.DevicePacket>() { devicePacket }, Success = true };
                 WriteMessage(message);
             }
 

@@ -171,5 +171,23 @@ namespace SerenityVirtualChannel.Plugin.WtsApi32
         Resume = 0x00000040,
     }
 
+    /// <summary>
+    /// The entry-point table that the RDP client hands to VirtualChannelEntry.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct ChannelEntryPoints
+    {
+        public RDPUINT32 Size;
+        public RDPUINT32 ProtocolVersion;
+        [MarshalAs(UnmanagedType.FunctionPtr)]
+        public VirtualChannelInitDelegate VirtualChannelInit;
+        [MarshalAs(UnmanagedType.FunctionPtr)]
+        public VirtualChannelOpenDelegate VirtualChannelOpen;
+        [MarshalAs(UnmanagedType.FunctionPtr)]
+        public VirtualChannelCloseDelegate VirtualChannelClose;
+        [MarshalAs(UnmanagedType.FunctionPtr)]
+        public VirtualChannelWriteDelegate VirtualChannelWrite;
+    }
+
     #endregion //Types
 }
