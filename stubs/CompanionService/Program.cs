@@ -42,7 +42,6 @@ namespace CompanionService
             Console.WriteLine($"Serenity Companion stand-in listening at {Constants.SerenityCompanionBaseUri}; Ctrl+C or end of input stops it.");
             stop.WaitOne();
             File.Delete(pidFile);
-            listener.Stop();
         }
     }
 }
