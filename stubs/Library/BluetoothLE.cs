@@ -291,7 +291,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             controlFrame[2] = (byte)(buffer.Length >> 8);
             if (validCRC)
             {
-                BitConverter.GetBytes(Crc32(buffer)).CopyTo(controlFrame, 3);
+                BitConverter.GetBytes(System.IO.Hashing.Crc32.HashToUInt32(buffer)).CopyTo(controlFrame, 3);
             }
             return MakePacket(endpointType, controlFrame.Concat(buffer).ToArray(), buffer.Length, setup.TXMaxFrameSize);
         }
@@ -379,20 +379,6 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
                 packet.ListFrames.Add(new Frame() { FrameId = i, FrameData = data.Skip(i * frameSize).Take(frameSize).ToArray() });
             }
             return packet;
-        }
-
-        private static uint Crc32(byte[] data)
-        {
-            uint crc = 0xFFFFFFFF;
-            foreach (byte x in data)
-            {
-                crc ^= x;
-                for (int bit = 0; bit < 8; bit++)
-                {
-                    crc = (crc >> 1) ^ (0xEDB88320 & (0 - (crc & 1)));
-                }
-            }
-            return ~crc;
         }
     }
 }
