@@ -485,8 +485,7 @@ namespace SerenityVirtualChannel.Plugin
             {
                 useSerenityCompanion = DorlaDex.Common.Utilities.ServiceHelper.GetServiceStatus(Constants.SerenityCompanionServiceName) == "Running";
                 // The companion service is pinged only when it newly shows as running. If the ping
-                // fails or throws, the local flag stays true, so the companion transport is still
-                // selected on this pass.
+                // fails or throws, the companion transport is not selected on this pass.
                 if (useSerenityCompanion && !this.useSerenityCompanion)
                 {
                     // calling serenity companion api
@@ -502,6 +501,7 @@ namespace SerenityVirtualChannel.Plugin
                     catch (Exception ex)
                     {
                         Logger.Info(ex);
+                        useSerenityCompanion = false;
                     }
                 }
 
@@ -616,9 +616,8 @@ namespace SerenityVirtualChannel.Plugin
                 await Task.Delay(1000);
             }
 
-            TransferService.VirtualChannel.Models.Models.ChangePinReply message = null;
-            // If no reply came within the wait, message stays null and is passed to WriteMessage
-            // as is.
+            // If no reply came within the wait, the request is answered as failed.
+            TransferService.VirtualChannel.Models.Models.ChangePinReply message = new TransferService.VirtualChannel.Models.Models.ChangePinReply() { ContextId = request.ContextId, Success = false };
             if (ChangePinResponse != null)
             {
                 message = new TransferService.VirtualChannel.Models.Models.ChangePinReply() { ContextId = request.ContextId, Success = ChangePinResponse.Status == 0 };
@@ -1136,7 +1135,7 @@ namespace SerenityVirtualChannel.Plugin
                 await Task.Delay(1000);
             }
 
-            TransferService.VirtualChannel.Models.Models.VGSDeviceActivationReply message = null;
+            TransferService.VirtualChannel.Models.Models.VGSDeviceActivationReply message = new TransferService.VirtualChannel.Models.Models.VGSDeviceActivationReply() { ContextId = request.ContextId, Success = false };
             if (ActivationResponse != null)
             {
                 message = new TransferService.VirtualChannel.Models.Models.VGSDeviceActivationReply() { ContextId = request.ContextId, Success = ActivationResponse.Status == 0 };
@@ -1177,8 +1176,7 @@ namespace SerenityVirtualChannel.Plugin
                 switch (packet?.ControlFrameHeader?.EndpointType)
                 {
                     case DeviceEndpointType.AuthenticationService:
-                        // messageBase is used in this log line before the null check below.
-                        Logger.Info($"Message Type: {messageBase.MessageType}");
+                        Logger.Info($"Message Type: {messageBase?.MessageType}");
                         // Only replies carrying the current sequence number change state. A
                         // mismatch is logged only when MSeq is above 0, so unsequenced messages
                         // are dropped quietly.
@@ -1279,7 +1277,7 @@ namespace SerenityVirtualChannel.Plugin
                         }
                         else
                         {
-                            if (messageBase.MSeq > 0)
+                            if (messageBase?.MSeq > 0)
                             {
                                 Logger.Error($"Sequence number does not match, expected {TransferService.Core.Models.MessageBaseHelper.MessageSequenceNumber} but got {messageBase.MSeq}");
                             }
@@ -1287,7 +1285,7 @@ namespace SerenityVirtualChannel.Plugin
                         break;
 
                     case DeviceEndpointType.SerenityDeviceDiscoveryService:
-                        Logger.Info($"Message Type: {messageBase.MessageType}");
+                        Logger.Info($"Message Type: {messageBase?.MessageType}");
                         if (messageBase != null)
                         {
                             switch (messageBase.MessageType)

@@ -103,7 +103,10 @@ namespace SerenityVirtualChannel.Plugin.Tests
         {
             Session session = new Session();
             Assert.True((bool)session.Ask("ConnectRequest", new { deviceAddress = UnpairedCard, sendDiscoveryMessage = true })["Connected"]);
+            // A PIN change waits for an activated card; the activation's ack ends that wait unanswered.
+            int changePin = session.Send("ChangePinRequest", new { deviceAddress = UnpairedCard });
             Assert.True((bool)session.Ask("VGSDeviceActivationRequest", new { deviceAddress = UnpairedCard })["Success"]);
+            Assert.False((bool)session.Host.WaitForReply(changePin, TimeSpan.FromSeconds(10))["Success"]);
             session.Ask("DisconnectRequest", new { deviceAddress = UnpairedCard });
         }
 
@@ -117,7 +120,10 @@ namespace SerenityVirtualChannel.Plugin.Tests
             Environment.SetEnvironmentVariable("SERENITY_BLE_DEVICES", null);
 
             Assert.True((bool)session.Ask("ConnectRequest", new { deviceAddress = 77, sendDiscoveryMessage = true })["Connected"]);
+            // An activated card is not activated again; the PIN change's answer ends that wait unanswered.
+            int activation = session.Send("VGSDeviceActivationRequest", new { deviceAddress = 77 });
             Assert.True((bool)session.Ask("ChangePinRequest", new { deviceAddress = 77 })["Success"]);
+            Assert.False((bool)session.Host.WaitForReply(activation, TimeSpan.FromSeconds(10))["Success"]);
             session.Ask("DisconnectRequest", new { deviceAddress = 77 });
         }
 
