@@ -63,17 +63,15 @@ namespace SerenityVirtualChannel.Plugin
 
         private void GetTransactionStateTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // Despite the name, this value is in milliseconds, which matches the "ms" in the log
-            // line.
-            double seconds = (DateTime.Now - getTransactionStateTimerStarted).TotalMilliseconds;
-            Logger.Info($"GetTransactionStateTimer_Elapsed: {seconds}ms");
+            double milliseconds = (DateTime.Now - getTransactionStateTimerStarted).TotalMilliseconds;
+            Logger.Info($"GetTransactionStateTimer_Elapsed: {milliseconds}ms");
             this.RetryTransactionState?.Invoke(this.SelectedDeviceAddress);
         }
 
         private void GetDiscoveryEndpointTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            double seconds = (DateTime.Now - getDiscoveryEndpointTimerStarted).TotalMilliseconds;
-            Logger.Info($"GetDiscoveryEndpointTimer_Elapsed: {seconds}ms");
+            double milliseconds = (DateTime.Now - getDiscoveryEndpointTimerStarted).TotalMilliseconds;
+            Logger.Info($"GetDiscoveryEndpointTimer_Elapsed: {milliseconds}ms");
            
             // Incremented before the comparison. With a max of 6, elapses 1 to 6 raise
             // RetryDiscovery and the 7th raises DeviceDisconnect.
