@@ -1185,19 +1185,19 @@ namespace SerenityVirtualChannel.Plugin
                                 switch (messageBase.MessageType)
                                 {
                                     case TransferService.Core.Models.MessageBase.GetTransactionStateAckType:
-                                        TransferService.Core.Models.GetTransactionStateAck GetTransactionStateAck = TransferService.Core.Models.MessageBaseHelper.UnpackMessage<TransferService.Core.Models.GetTransactionStateAck>(deviceMessageData.ToArray());
+                                        TransferService.Core.Models.GetTransactionStateAck getTransactionStateAck = TransferService.Core.Models.MessageBaseHelper.UnpackMessage<TransferService.Core.Models.GetTransactionStateAck>(deviceMessageData.ToArray());
 
                                         virtualChannelDevice.getTransactionStateTimer.Stop();
-                                        string message = $"Get Transaction State Status: {(TransferService.Core.Enum.VeroCardAckType)GetTransactionStateAck.Status}";
+                                        string message = $"Get Transaction State Status: {(TransferService.Core.Enum.VeroCardAckType)getTransactionStateAck.Status}";
                                         if (virtualChannelDevice.IsAssisted)
                                         {
                                             double duration = (DateTime.Now - virtualChannelDevice.getTransactionStateTimerStarted).TotalMilliseconds;
                                             message = $"{message} in {duration}ms";
                                         }
                                         Logger.Info(message);
-                                        virtualChannelDevice.TransactionAckStatus = GetTransactionStateAck.Status;
+                                        virtualChannelDevice.TransactionAckStatus = getTransactionStateAck.Status;
 
-                                        switch (GetTransactionStateAck.Status)
+                                        switch (getTransactionStateAck.Status)
                                         {
                                             // Statuses 0, 1, 4, 5 and 6 end the polling. Any other
                                             // status, in an assisted session, asks for the
@@ -1224,25 +1224,25 @@ namespace SerenityVirtualChannel.Plugin
 
                                     case TransferService.Core.Models.MessageBase.GetWindowsCredentialsAckType:
                                     case TransferService.Core.Models.MessageBase.UnlockWindowsCredentialsAckType:
-                                        TransferService.Core.Models.GetWindowsCredentialsResponse GetWindowsCredentialsAck = TransferService.Core.Models.MessageBaseHelper.UnpackMessage<TransferService.Core.Models.GetWindowsCredentialsResponse>(deviceMessageData.ToArray());
+                                        TransferService.Core.Models.GetWindowsCredentialsResponse getWindowsCredentialsAck = TransferService.Core.Models.MessageBaseHelper.UnpackMessage<TransferService.Core.Models.GetWindowsCredentialsResponse>(deviceMessageData.ToArray());
                                         // Statuses 10, 11 and 13 each lead to a transaction-state
                                         // request after 1 s. In every case the login exchange
                                         // counts as finished.
-                                        if (GetWindowsCredentialsAck.Status == 11 || GetWindowsCredentialsAck.Status == 13)
+                                        if (getWindowsCredentialsAck.Status == 11 || getWindowsCredentialsAck.Status == 13)
                                         {
                                             await Task.Delay(1000);
                                             virtualChannelDevice.getTransactionStateTimer.Start();
                                             virtualChannelDevice.getTransactionStateTimerStarted = DateTime.Now;
-                                            Packet GetWindowsCredentialsPacket = transferService.GetPacket(DeviceEndpointType.AuthenticationService, TransferService.Core.Models.SerenityMessage.CreateGetTransactionState(), true);
-                                            await transferService.SendCommand(deviceAddress, GetWindowsCredentialsPacket);
+                                            Packet transactionStatePacket = transferService.GetPacket(DeviceEndpointType.AuthenticationService, TransferService.Core.Models.SerenityMessage.CreateGetTransactionState(), true);
+                                            await transferService.SendCommand(deviceAddress, transactionStatePacket);
                                         }
-                                        else if (GetWindowsCredentialsAck.Status == 10)
+                                        else if (getWindowsCredentialsAck.Status == 10)
                                         {
                                             await Task.Delay(1000);
                                             virtualChannelDevice.getTransactionStateTimer.Start();
                                             virtualChannelDevice.getTransactionStateTimerStarted = DateTime.Now;
-                                            Packet GetWindowsCredentialsPacket = transferService.GetPacket(DeviceEndpointType.AuthenticationService, TransferService.Core.Models.SerenityMessage.CreateGetTransactionState(), true);
-                                            await transferService.SendCommand(deviceAddress, GetWindowsCredentialsPacket);
+                                            Packet transactionStatePacket = transferService.GetPacket(DeviceEndpointType.AuthenticationService, TransferService.Core.Models.SerenityMessage.CreateGetTransactionState(), true);
+                                            await transferService.SendCommand(deviceAddress, transactionStatePacket);
                                         }
                                         loginInProgress = false;
                                         break;
@@ -1291,7 +1291,7 @@ namespace SerenityVirtualChannel.Plugin
                             switch (messageBase.MessageType)
                                 {
                                     case TransferService.Core.Models.MessageBase.GetDiscoveryEndpointAckType:
-                                        TransferService.Core.Models.GetDiscoveryEndpointAck getDiscoveryEndpointAck1 = TransferService.Core.Models.MessageBaseHelper.UnpackMessage<TransferService.Core.Models.GetDiscoveryEndpointAck>(deviceMessageData.ToArray());
+                                        TransferService.Core.Models.GetDiscoveryEndpointAck getDiscoveryEndpointAck = TransferService.Core.Models.MessageBaseHelper.UnpackMessage<TransferService.Core.Models.GetDiscoveryEndpointAck>(deviceMessageData.ToArray());
 
                                         virtualChannelDevice.getDiscoveryEndpointTimer.Stop();
                                         string message = $"Get Discovery Endpoint";
@@ -1301,9 +1301,9 @@ namespace SerenityVirtualChannel.Plugin
                                             message = $"{message}: {duration}ms";
                                         }
                                         Logger.Info(message);
-                                        if (getDiscoveryEndpointAck1 != null)
+                                        if (getDiscoveryEndpointAck != null)
                                         {
-                                            List<int> listEndpoints = getDiscoveryEndpointAck1.GetListEndpoints(deviceMessageData.ToArray());
+                                            List<int> listEndpoints = getDiscoveryEndpointAck.GetListEndpoints(deviceMessageData.ToArray());
 
                                             // The transaction state is asked for only when the
                                             // device lists endpoints 4 and 7, in an assisted
@@ -1315,8 +1315,8 @@ namespace SerenityVirtualChannel.Plugin
                                                 {
                                                     virtualChannelDevice.getTransactionStateTimer.Start();
                                                     virtualChannelDevice.getTransactionStateTimerStarted = DateTime.Now;
-                                                    Packet packet1 = transferService.GetPacket(DeviceEndpointType.AuthenticationService, TransferService.Core.Models.SerenityMessage.CreateGetTransactionState(), true);
-                                                    await transferService.SendCommand(deviceAddress, packet1);
+                                                    Packet transactionStatePacket = transferService.GetPacket(DeviceEndpointType.AuthenticationService, TransferService.Core.Models.SerenityMessage.CreateGetTransactionState(), true);
+                                                    await transferService.SendCommand(deviceAddress, transactionStatePacket);
                                                 }
                                             }
                                         }
@@ -1324,19 +1324,19 @@ namespace SerenityVirtualChannel.Plugin
                                         break;
 
                                     case TransferService.Core.Models.MessageBase.GetDiscoveryEndpointVersionAckType:
-                                        TransferService.Core.Models.GetDiscoveryEndpointVersionAck getDiscoveryEndpointAck2 = TransferService.Core.Models.MessageBaseHelper.UnpackMessage<TransferService.Core.Models.GetDiscoveryEndpointVersionAck>(deviceMessageData.ToArray());
+                                        TransferService.Core.Models.GetDiscoveryEndpointVersionAck getDiscoveryEndpointVersionAck = TransferService.Core.Models.MessageBaseHelper.UnpackMessage<TransferService.Core.Models.GetDiscoveryEndpointVersionAck>(deviceMessageData.ToArray());
 
                                         virtualChannelDevice.getDiscoveryEndpointTimer.Stop();
-                                        string message1 = $"Get Discovery Endpoint with Version";
+                                        string versionMessage = $"Get Discovery Endpoint with Version";
                                         if (virtualChannelDevice.IsAssisted)
                                         {
                                             double duration = (DateTime.Now - virtualChannelDevice.getDiscoveryEndpointTimerStarted).TotalMilliseconds;
-                                            message1 = $"{message1}: {duration}ms";
+                                            versionMessage = $"{versionMessage}: {duration}ms";
                                         }
-                                        Logger.Info(message1);
-                                        if (getDiscoveryEndpointAck2 != null)
+                                        Logger.Info(versionMessage);
+                                        if (getDiscoveryEndpointVersionAck != null)
                                         {
-                                            List<int> listEndpoints = getDiscoveryEndpointAck2.GetListEndpoints(deviceMessageData.ToArray());
+                                            List<int> listEndpoints = getDiscoveryEndpointVersionAck.GetListEndpoints(deviceMessageData.ToArray());
 
                                             if (listEndpoints.Contains(4) && listEndpoints.Contains(7))
                                             {
@@ -1344,8 +1344,8 @@ namespace SerenityVirtualChannel.Plugin
                                                 {
                                                     virtualChannelDevice.getTransactionStateTimer.Start();
                                                     virtualChannelDevice.getTransactionStateTimerStarted = DateTime.Now;
-                                                    Packet packet1 = transferService.GetPacket(DeviceEndpointType.AuthenticationService, TransferService.Core.Models.SerenityMessage.CreateGetTransactionState(), true);
-                                                    await transferService.SendCommand(deviceAddress, packet1);
+                                                    Packet transactionStatePacket = transferService.GetPacket(DeviceEndpointType.AuthenticationService, TransferService.Core.Models.SerenityMessage.CreateGetTransactionState(), true);
+                                                    await transferService.SendCommand(deviceAddress, transactionStatePacket);
                                                 }
                                             }
                                         }
