@@ -1048,7 +1048,7 @@ namespace SerenityVirtualChannel.Plugin
             {
                 // The frames are joined in FrameId order and the first 7 bytes are skipped before
                 // unpacking; those bytes are taken as the packet header.
-                packetOut = TransferService.Core.Models.MessageBaseHelper.UnpackMessage<TransferService.Core.Models.MessageBase>(request.packet.ListFrames.OrderBy(x => x.FrameId).SelectMany(x => x.FrameData).Skip(7).ToList().ToArray());
+                packetOut = TransferService.Core.Models.MessageBaseHelper.UnpackMessage<TransferService.Core.Models.MessageBase>(request.packet.ListFrames.OrderBy(x => x.FrameId).SelectMany(x => x.FrameData).Skip(7).ToArray());
             }
             else
             {
